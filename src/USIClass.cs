@@ -207,10 +207,10 @@ namespace VALDEMEX
         private void parentForm_Closed(object sender, EventArgs e)
         {
             // Cleanup runs once only. A second run, such as Dispose after the form has closed,
-            // throws because myUSI is already null.
+            // does nothing because myUSI is already null.
             if( myUSI == null || bDisposed )
             {
-                throw new Exception("USIClass has been disposed.");
+                return;
             }
             // Order: settings are saved while the driver is still registered. The callback window
             // is then released, scanning is disabled, the driver is unregistered, and finally
@@ -789,7 +789,7 @@ namespace VALDEMEX
             }
             catch
             {
-                MessageBox.Show("bool TohkenApplySettings(ref BCRCTL bcdctl) has been replaced by \r\nbool TohkenGetCurrentSettings(byte[] profile)");
+                MessageBox.Show("bool TohkenApplySettings(ref BCRCTL bcdctl) has been replaced by \r\nbool TohkenApplySettings(byte[] profile)");
                 return false;
             }
             return ret;
