@@ -75,6 +75,9 @@ static unsigned dataLength, dataType;
 static int dataPending;
 static unsigned lastError, lastSysError;
 static char errorText[512], sysErrorText[512];
+/* What the scanner has read of USI_SCANS and not yet taken. */
+static char buffer[4097];
+static size_t buffered;
 static void *picture;
 static SIZE previewSize;
 static unsigned previewTimeout;
@@ -227,8 +230,6 @@ static int wait_to_scan(unsigned ms)
 /* Reads the next line of fd into line; 0 at the end of the file or when stopping. */
 static int next_line(int fd, char *line, size_t size)
 {
-    static char buffer[4097];
-    static size_t buffered;
     for( ;; )
     {
         char *end = memchr(buffer, '\n', buffered);
@@ -256,7 +257,6 @@ static int next_line(int fd, char *line, size_t size)
             pthread_mutex_unlock(&lock);
             if( stop )
             {
-                buffered = 0;
                 return 0;
             }
             continue;
@@ -394,6 +394,7 @@ static void *scan(void *unused)
         post(SM_ERROR_SYS, 0);
         return NULL;
     }
+    buffered = 0;
     while( wait_to_scan(pause) && next_line(fd, line, sizeof line) )
     {
         take(line);
@@ -564,24 +565,25 @@ void USI_EnableErrorMessage(int enable)
     errorMessages = enable;
 }
 
+/* Copies an error's text to buffer and gives its number. */
+static unsigned error_info(WCHAR *buffer, unsigned len, const char *text, const unsigned *number)
+{
+    unsigned copied;
+    pthread_mutex_lock(&lock);
+    widen(buffer, len, text);
+    copied = *number;
+    pthread_mutex_unlock(&lock);
+    return copied;
+}
+
 unsigned USI_GetErrorInfo(WCHAR *buffer, unsigned len)
 {
-    unsigned number;
-    pthread_mutex_lock(&lock);
-    widen(buffer, len, errorText);
-    number = lastError;
-    pthread_mutex_unlock(&lock);
-    return number;
+    return error_info(buffer, len, errorText, &lastError);
 }
 
 unsigned USI_GetLastSysError(WCHAR *buffer, unsigned len)
 {
-    unsigned number;
-    pthread_mutex_lock(&lock);
-    widen(buffer, len, sysErrorText);
-    number = lastSysError;
-    pthread_mutex_unlock(&lock);
-    return number;
+    return error_info(buffer, len, sysErrorText, &lastSysError);
 }
 
 int HAM_SendCommand_Set(unsigned short len, unsigned char cmdID, unsigned char opcode, unsigned char value, unsigned timeout)
