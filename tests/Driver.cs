@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
-using VALDEMEX;
 
 namespace VALDEMEX.Tests
 {
