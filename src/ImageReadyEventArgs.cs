@@ -10,6 +10,11 @@ namespace VALDEMEX
         /// capture held by earlier ones.
         /// </summary>
         private static Image _imageCapture;
+        /// <summary>
+        /// The image this notice made, which its Dispose releases only while it is still the
+        /// shared one.
+        /// </summary>
+        private Image capture;
         private bool disposed;
 
         public ImageReadyEventArgs(IntPtr hBitmap)
@@ -19,8 +24,9 @@ namespace VALDEMEX
                 if (_imageCapture != null)
                 {
                     _imageCapture.Dispose();
+                    _imageCapture = null;
                 }
-                _imageCapture = Image.FromHbitmap(hBitmap);
+                _imageCapture = capture = Image.FromHbitmap(hBitmap);
             }
             catch (Exception)
             {
@@ -43,10 +49,12 @@ namespace VALDEMEX
         {
             if (!disposed)
             {
-                // Disposes the shared image, which other instances still return from Capture.
-                if (disposing && _imageCapture != null)
+                // Disposes the shared image only while it is this notice's own, so a newer notice's
+                // image stays.
+                if (disposing && _imageCapture != null && _imageCapture == capture)
                 {
                     _imageCapture.Dispose();
+                    _imageCapture = null;
                 }
 
                 disposed = true;

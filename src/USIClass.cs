@@ -171,7 +171,7 @@ namespace VALDEMEX
         public USIClass( Form parent )
         {
             USIGetVersion(ref major, ref minor, out build);
-            // This produces text like "5.25.100603", which is compared as text in the Tohken
+            // This produces text like "5.25.100603", which is compared as a Version in the Tohken
             // methods.
             strVersion = major.ToString() + "." + minor.ToString() + "." + build;
             // Every public member treats a null myUSI as disposed. parentForm_Closed clears it.
@@ -181,6 +181,7 @@ namespace VALDEMEX
             // aborts construction.
             if( USI_Register(msgUSI.Hwnd, 1025u) == 0 )
             {
+                msgUSI.Dispose();
                 throw new System.ApplicationException ("USI register failed!");
             }
             // Scanning starts disabled, and the caller has to call EnableScanner(true).
@@ -361,7 +362,8 @@ namespace VALDEMEX
                         // handlers must copy the bitmap during the call and must not keep the
                         // handle.
                         DeleteObject( hbmp );
-                        DeleteObject( hbmpNew );
+                        if( hbmpNew != hbmp )
+                            DeleteObject( hbmpNew );
                     }
                     break;
                 case SM_IMAGEPREVIEW:
@@ -395,7 +397,8 @@ namespace VALDEMEX
                         // Same lifetime as in SM_IMAGEREADY: the handle given to ImagePreview
                         // handlers is deleted as soon as they return.
                         DeleteObject( hbmp );
-                        DeleteObject( hbmpNew );
+                        if( hbmpNew != hbmp )
+                            DeleteObject( hbmpNew );
                     }
                     break;
             }
@@ -680,16 +683,16 @@ namespace VALDEMEX
 
             try
             {
-                // Versions are compared as text, not as numbers. Below "5.17.90313" the old struct
+                // Versions are compared as numbers, as a Version. Below "5.17.90313" the old struct
                 // export is used, and from "5.25.100603" on the profile export is used. Any
                 // version in between throws, the throw is caught, and the call returns false after
-                // the message box.
-                if( strVersion.CompareTo("5.17.90313") < 0 )
+                // the message box. Other failures are not caught.
+                if( new Version(strVersion).CompareTo(new Version("5.17.90313")) < 0 )
                 {
                     if( Tohken_GetCurrentSettings( ref bcdctl ) != 0 )
                         return true;
                 }
-                else if( strVersion.CompareTo("5.25.100603") >= 0 )
+                else if( new Version(strVersion).CompareTo(new Version("5.25.100603")) >= 0 )
                 {
                     // The profile buffer is sized from the native-reported profile size and is
                     // always freed in the finally block.
@@ -715,10 +718,10 @@ namespace VALDEMEX
                 }
                 else
                 {
-                    throw new Exception("This function has been abolished.");
+                    throw new NotSupportedException("This function has been abolished.");
                 }
             }
-            catch
+            catch( NotSupportedException )
             {
                 MessageBox.Show("bool TohkenGetCurrentSettings(ref BCRCTL bcdctl) has been replaced by \r\nbool TohkenGetCurrentSettings(byte[] profile)");
                 return false;
@@ -739,12 +742,12 @@ namespace VALDEMEX
                 // Same three-way split as TohkenGetCurrentSettings: below "5.17.90313" the struct
                 // is applied directly, from "5.25.100603" on it goes through the profile, and
                 // anything in between ends in the catch.
-                if( strVersion.CompareTo("5.17.90313") < 0 )
+                if( new Version(strVersion).CompareTo(new Version("5.17.90313")) < 0 )
                 {
                     if( Tohken_ApplySettings( ref bcdctl ) != 0 )
                         return true;
                 }
-                else if( strVersion.CompareTo("5.25.100603") >= 0 )
+                else if( new Version(strVersion).CompareTo(new Version("5.25.100603")) >= 0 )
                 {
                     int len = Tohken_GetSettingProfileSize();
                     IntPtr settings = IntPtr.Zero;                    
@@ -784,10 +787,10 @@ namespace VALDEMEX
                 }
                 else
                 {
-                    throw new Exception("This function has been abolished.");
+                    throw new NotSupportedException("This function has been abolished.");
                 }
             }
-            catch
+            catch( NotSupportedException )
             {
                 MessageBox.Show("bool TohkenApplySettings(ref BCRCTL bcdctl) has been replaced by \r\nbool TohkenApplySettings(byte[] profile)");
                 return false;

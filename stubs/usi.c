@@ -683,10 +683,13 @@ int Tohken_GetSettingProfileSize(void)
     return (int)sizeof(PROFILE);
 }
 
-/* Below "5.17.90313" the driver is of the old kind, whose settings calls take one BCRCTL. */
+/* Below version 5.17.90313 the driver is of the old kind: its settings calls take one BCRCTL, and
+   it has no profile. */
 static int old_kind(void)
 {
-    return strcmp(setting("USI_VERSION", DEFAULT_VERSION), "5.17.90313") < 0;
+    unsigned major = 0, minor = 0, build = 0;
+    sscanf(setting("USI_VERSION", DEFAULT_VERSION), "%u.%u.%u", &major, &minor, &build);
+    return major != 5 ? major < 5 : minor != 17 ? minor < 17 : build < 90313;
 }
 
 int Tohken_GetCurrentSettings(void *settings, int len)
@@ -715,7 +718,7 @@ int Tohken_ApplySettings(const void *settings, int len)
 
 void *Tohken_GetBCRCTLFromSettingProfile(void *settings, int len)
 {
-    return len == (int)sizeof(PROFILE) ? &((PROFILE *)settings)->bcrctl : NULL;
+    return len == (int)sizeof(PROFILE) && !old_kind() ? &((PROFILE *)settings)->bcrctl : NULL;
 }
 
 unsigned USI_GetScannerID(void)

@@ -213,7 +213,7 @@ namespace VALDEMEX.Tests
 
         [Theory]
         [InlineData("5.25.100603")]
-        [InlineData("5.16.80101")]
+        [InlineData("5.9.80101")]
         public void ClearedReadEnableStopsASymbology(string version)
         {
             using( Driver driver = new Driver("CODE39 A", "CODE128 B") )

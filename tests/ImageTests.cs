@@ -59,6 +59,33 @@ namespace VALDEMEX.Tests
         }
 
         [Fact]
+        public void ReleasedOrFailedNoticeLeavesNoDisposedCapture()
+        {
+            using( Driver driver = Pictures(new Size(40, 30), new Size(50, 40), new Size(60, 50)) )
+            {
+                USIClass usi = Open(driver, USIClass.WorkingMode.SWM_IMAGE);
+                List<ImageReadyEventArgs> notices = new List<ImageReadyEventArgs>();
+                Size second = Size.Empty;
+                usi.ImageReady += (sender, e) =>
+                {
+                    notices.Add(e);
+                    if( notices.Count == 2 )
+                    {
+                        // The first notice released late; then a preview with no room, which
+                        // no capture fits.
+                        notices[0].Dispose();
+                        second = e.Capture.Size;
+                        usi.SetPreview(new Control { Size = Size.Empty }, 1000);
+                    }
+                };
+                usi.EnableScanner(true);
+                Assert.True(Driver.Pump(() => notices.Count == 3));
+                Assert.Equal(new Size(50, 40), second);
+                Assert.Null(notices[2].Capture);
+            }
+        }
+
+        [Fact]
         public void PreviewModeRaisesImagePreview()
         {
             using( Driver driver = Pictures(new Size(40, 30)) )
