@@ -177,9 +177,9 @@ namespace VALDEMEX
             // Every public member treats a null myUSI as disposed. parentForm_Closed clears it.
             myUSI = this;
             msgUSI = new Callback(this);
-            // 1025 is WM_USER + 1. The handle of msgUSI's window is registered, and a zero result
-            // aborts construction.
-            if( USI_Register(msgUSI.Hwnd, 1025u) == 0 )
+            // The handle of msgUSI's window is registered for WM_USI, and a zero result aborts
+            // construction.
+            if( USI_Register(msgUSI.Hwnd, Callback.WM_USI) == 0 )
             {
                 msgUSI.Dispose();
                 throw new System.ApplicationException ("USI register failed!");
@@ -540,9 +540,8 @@ namespace VALDEMEX
             {
                 throw new Exception("USIClass has been disposed.");
             }
-            // The length is 4 and the opcode is 0, which is OP_SETNEW in OPCode. The timeout is
-            // hamsterCmdTimeout.
-            if( HAM_SendCommand_Set( 4, cmdID, 0, setting, hamsterCmdTimeout ) != 0 )
+            // The length is 4 and the opcode is OP_SETNEW. The timeout is hamsterCmdTimeout.
+            if( HAM_SendCommand_Set( 4, cmdID, (byte)OPCode.OP_SETNEW, setting, hamsterCmdTimeout ) != 0 )
                 return true;
             else
                 return false;
