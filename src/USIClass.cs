@@ -89,7 +89,7 @@ namespace VALDEMEX
         [DllImport("USI.dll")]
         private static extern void USI_ResetData();
         [DllImport("coredll.dll")]
-        private static extern int MultiByteToWideChar( uint CodePage, uint dwFlags, [MarshalAs(UnmanagedType.LPArray)] byte[] lpMultiByteStr, int cbMultiByte, System.Text.StringBuilder lpWideCharStr, int cchWideChar );
+        private static extern int MultiByteToWideChar( uint CodePage, uint dwFlags, [MarshalAs(UnmanagedType.LPArray)] byte[] lpMultiByteStr, int cbMultiByte, StringBuilder lpWideCharStr, int cchWideChar );
         [DllImport("USI.dll")]
         private static extern IntPtr USI_GetImageBitmap(out Size sz);
         [DllImport("USI.dll")]
@@ -182,7 +182,7 @@ namespace VALDEMEX
             if( USI_Register(msgUSI.Hwnd, Callback.WM_USI) == 0 )
             {
                 msgUSI.Dispose();
-                throw new System.ApplicationException ("USI register failed!");
+                throw new ApplicationException ("USI register failed!");
             }
             // Scanning starts disabled, and the caller has to call EnableScanner(true).
             USI_EnableScan(0);
@@ -283,7 +283,7 @@ namespace VALDEMEX
                         uint length = USI_GetDataLength();
                         // The buffer is two bytes longer than the reported data length. New arrays
                         // are zeroed, so those two bytes stay zero unless the driver fills them.
-                        length += (uint)2;
+                        length += 2;
                         byte[] pbuf = new byte[length];
                         uint type;
                         if( USI_GetData( pbuf, length, out type ) != 0 )
@@ -564,8 +564,7 @@ namespace VALDEMEX
             }
             // The native int is cast without a range check, so values outside TerminatorType pass
             // through unchanged.
-            TerminatorType terminator = (TerminatorType)USI_GetTerminator();
-            return terminator;
+            return (TerminatorType)USI_GetTerminator();
         }
 
         public bool SetTerminator( TerminatorType terminator )
@@ -767,8 +766,7 @@ namespace VALDEMEX
                                 // BCRCTL region inside the profile, so bcdctlLen must equal the
                                 // native block size.
                                 int bcdctlLen = Marshal.SizeOf(typeof(BCRCTL));
-                                IntPtr bcdctlTemp = IntPtr.Zero;
-                                bcdctlTemp = Marshal.AllocHGlobal( bcdctlLen );
+                                IntPtr bcdctlTemp = Marshal.AllocHGlobal( bcdctlLen );
                                 Marshal.StructureToPtr( bcdctl, bcdctlTemp, false );
                                 byte[] bcdctlBytes = new byte[bcdctlLen];
                                 Marshal.Copy( bcdctlTemp, bcdctlBytes, 0, bcdctlLen );
