@@ -241,16 +241,16 @@ namespace VALDEMEX
         #endregion
 
         /// <summary>
-        /// wpa holds one of the SM_ codes. lpa is read only for SM_PROGRESS_IMAGE, where it carries
-        /// the progress value.
+        /// wParam holds one of the SM_ codes. lParam is read only for SM_PROGRESS_IMAGE, where it
+        /// carries the progress value.
         /// </summary>
-        internal void OnUSI( IntPtr wpa, IntPtr lpa )
+        internal void OnUSI( IntPtr wParam, IntPtr lParam )
         {
             if( myUSI == null )
             {
                 throw new Exception("USIClass has been disposed.");
             }
-            switch( wpa.ToInt32() )
+            switch( wParam.ToInt32() )
             {
                 case SM_ERROR_SYS:
                     {
@@ -321,7 +321,7 @@ namespace VALDEMEX
                 case SM_PROGRESS_IMAGE:
                     if( ImageProgress != null )
                     {
-                        ImageProgressEventArgs e = new ImageProgressEventArgs(lpa.ToInt32());
+                        ImageProgressEventArgs e = new ImageProgressEventArgs(lParam.ToInt32());
                         ImageProgress( this, e );
                     }
                     break;

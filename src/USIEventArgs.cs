@@ -81,13 +81,13 @@ namespace VALDEMEX
         /// Keeps a private copy so later changes to the caller's buffer do not reach the event. An
         /// empty array leaves PrimalData null and PrimalDataLength 0; a null array throws.
         /// </summary>
-        internal void SetPrimalData(byte[] barcodeData)
+        internal void SetPrimalData(byte[] primalBytes)
         {
-            int nLength = barcodeData.Length;
+            int nLength = primalBytes.Length;
             if (nLength > 0)
             {
                 primalData = new byte[nLength];
-                Array.Copy(barcodeData, primalData, nLength);
+                Array.Copy(primalBytes, primalData, nLength);
                 primalDataLength = (uint)nLength;
             }
         }
